@@ -28,7 +28,7 @@ namespace UnityEngine
         // Unity 처럼 컴포넌트를 이 오브젝트에 만들고, MonoBehaviour 면 곧바로 Awake 를 돌린다
         public Component AddComponent(Type componentType)
         {
-            var c = (Component)Activator.CreateInstance(componentType, true);
+            var c = (Component)Activator.CreateInstance(componentType);
             c.gameObject = this;
             if (c is MonoBehaviour) componentType.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(c, null);
             return c;
