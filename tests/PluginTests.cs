@@ -26,11 +26,13 @@ public class PluginTests : IDisposable
     {
         foreach (var (field, value) in new (string, object)[] { ("Translations", new Dictionary<string, string[]>()), ("_fontDone", false), ("_fontTries", 0), ("Stale", 0),
                                                                  ("_reported", 0), ("_reportedHit", false), ("_fontBundle", null), ("_creditGO", null), ("_creditFailed", false) })
-            typeof(HangulPatchPlugin).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+            SetStatic(field, value);
         new Harmony("com.dornetor.diveordie").UnpatchAll("com.dornetor.diveordie");
         Console.SetOut(_log);
         new GameObject("BepInEx_Manager").AddComponent<HangulPatchPlugin>();
     }
+
+    static void SetStatic(string field, object value) { typeof(HangulPatchPlugin).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value); }
 
     public void Dispose() { Console.SetOut(_console); }
 
@@ -74,7 +76,7 @@ public class PluginTests : IDisposable
             TMP_Settings.fallbackFontAssets = new List<TMP_FontAsset>();
             Assert.Equal("x", new StringTableEntry("none", "x").Value);
             Assert.Equal(new[] { "A Hangul", "B Hangul" }, TMP_Settings.fallbackFontAssets.Select(f => f.name));
-            typeof(HangulPatchPlugin).GetField("_fontDone", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            SetStatic("_fontDone", false);
             HangulPatchPlugin.EnsureFont();
             Assert.Equal(2, TMP_Settings.fallbackFontAssets.Count);
         }
