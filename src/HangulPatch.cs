@@ -28,7 +28,7 @@ namespace DorneTor
 
         static bool _fontDone = false; static int _fontTries = 0;
         internal static int Stale = 0, Hits = 0;
-        static int _reported = 0; static bool _reportedHit = false, _errored = false;
+        static bool _reportedStale = false, _reportedHit = false, _errored = false;
 
         // 번들 핸들 — 프로세스가 사는 동안 유지한다
         static AssetBundle _fontBundle;
@@ -183,15 +183,15 @@ namespace DorneTor
             // Each entry must hold at least two slots: slot 0 is the expected original and slot 1
             // the Korean line. Legacy string-valued entries arrive as [null, ko], so the original
             // check below is skipped for them.
-            if (!Translations.TryGetValue(key, out var hit) || hit == null || hit.Length < 2) return false;
-            var ko = hit[1];
+            if (!Translations.TryGetValue(key, out var pair) || pair == null || pair.Length < 2) return false;
+            var ko = pair[1];
             if (string.IsNullOrEmpty(ko)) return false;               // 미번역
             // If the entry already holds the Korean text, return false so that a second call
             // through a different getter neither counts as a hit nor rewrites the value.
             if (string.Equals(ko, current, StringComparison.Ordinal)) return false;  // 이미 번역됨
             // A null current value or a null stored original skips this check. A mismatch means
             // the game's text changed, so the line is counted as stale and left untouched.
-            if (current != null && hit[0] != null && !string.Equals(hit[0], current, StringComparison.Ordinal))
+            if (current != null && pair[0] != null && !string.Equals(pair[0], current, StringComparison.Ordinal))
             { Stale++; ReportStaleOnce(); return false; }
             value = ko; return true;
         }
@@ -202,8 +202,8 @@ namespace DorneTor
         {
             // The warning fires once, after at least 20 stale lookups. One line repeated 20 times
             // also reaches the threshold, because every lookup counts.
-            if (_reported != 0 || Stale < 20) return;
-            _reported = 1;
+            if (_reportedStale || Stale < 20) return;
+            _reportedStale = true;
             Log?.LogWarning($"원문이 달라진 항목이 {Stale}건 이상입니다. 게임이 업데이트된 것으로 보입니다. " +
                             "그 문장들은 번역하지 않고 원문 그대로 내보냅니다 — 새 패치를 받으세요.");
         }

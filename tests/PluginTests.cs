@@ -25,7 +25,7 @@ public class PluginTests : IDisposable
     void Start()
     {
         foreach (var (field, value) in new (string, object)[] { ("Translations", new Dictionary<string, string[]>()), ("_fontDone", false), ("_fontTries", 0), ("Stale", 0),
-                                                                 ("_reported", 0), ("_reportedHit", false), ("_fontBundle", null), ("_creditGO", null), ("_creditFailed", false) })
+                                                                 ("_reportedStale", false), ("_reportedHit", false), ("_fontBundle", null), ("_creditGO", null), ("_creditFailed", false) })
             SetStatic(field, value);
         new Harmony("com.dornetor.diveordie").UnpatchAll("com.dornetor.diveordie");
         Console.SetOut(_log);
