@@ -230,7 +230,7 @@ namespace DorneTor
             {
                 // Only string table entries reach this point. BeforeLocalizedValue passes null for
                 // other TableEntry kinds, and the null check above rejects those.
-                var key = (entry as UnityEngine.Localization.Tables.TableEntry)?.Key;
+                var key = entry.Key;
                 if (string.IsNullOrEmpty(key)) return;
                 // 원문이 바뀌었을 수 있으므로 옛 원문과 비교해 번역 — 바뀐 항목은 번역하지 않고 원문 그대로 둔다
                 if (!HangulPatchPlugin.TryTranslate(key, entry.Value, out var ko)) return;
