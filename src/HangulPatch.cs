@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Localization.Tables;
+using UnityEngine.Localization.Pseudo;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
@@ -218,7 +219,7 @@ namespace DorneTor
         /// re-entry on the same thread, and without it the call would recurse without end.
         /// </summary>
         [ThreadStatic] static bool _busy;
-        static void Apply(UnityEngine.Localization.Tables.StringTableEntry entry)
+        static void Apply(StringTableEntry entry)
         {
             // This also runs when the entry is null or the call is re-entrant, because early text
             // requests are where the font retry loop gets its attempts while TMP is still starting
@@ -244,25 +245,25 @@ namespace DorneTor
         }
 
         // GetLocalizedString 직전에 치환
-        [HarmonyPatch(typeof(UnityEngine.Localization.Tables.StringTableEntry), nameof(UnityEngine.Localization.Tables.StringTableEntry.GetLocalizedString),
-                      new Type[] { typeof(System.IFormatProvider), typeof(System.Collections.Generic.IList<object>), typeof(UnityEngine.Localization.Pseudo.PseudoLocale) })]
+        [HarmonyPatch(typeof(StringTableEntry), nameof(StringTableEntry.GetLocalizedString),
+                      new Type[] { typeof(IFormatProvider), typeof(IList<object>), typeof(PseudoLocale) })]
         [HarmonyPrefix]
-        static void BeforeFormat(UnityEngine.Localization.Tables.StringTableEntry __instance) { Apply(__instance); }
+        static void BeforeFormat(StringTableEntry __instance) { Apply(__instance); }
 
         // Value / LocalizedValue 도 막아 둠
-        [HarmonyPatch(typeof(UnityEngine.Localization.Tables.StringTableEntry), "get_Value")]
+        [HarmonyPatch(typeof(StringTableEntry), "get_Value")]
         [HarmonyPrefix]
-        static void BeforeValue(UnityEngine.Localization.Tables.StringTableEntry __instance) { Apply(__instance); }
-        [HarmonyPatch(typeof(UnityEngine.Localization.Tables.TableEntry), "get_LocalizedValue")]
+        static void BeforeValue(StringTableEntry __instance) { Apply(__instance); }
+        [HarmonyPatch(typeof(TableEntry), "get_LocalizedValue")]
         [HarmonyPrefix]
-        static void BeforeLocalizedValue(UnityEngine.Localization.Tables.TableEntry __instance) { Apply(__instance as UnityEngine.Localization.Tables.StringTableEntry); }
+        static void BeforeLocalizedValue(TableEntry __instance) { Apply(__instance as StringTableEntry); }
 
         /// <summary>
         /// This is never called. It only makes the build fail if the patched members' signatures
         /// change, because Harmony's string and array targets would otherwise fail only at runtime.
         /// </summary>
-        static void CompileTimeTargetCheck(UnityEngine.Localization.Tables.StringTableEntry e, UnityEngine.Localization.Tables.TableEntry t)
-        { Func<IFormatProvider, IList<object>, UnityEngine.Localization.Pseudo.PseudoLocale, string> a = e.GetLocalizedString; Func<string> b = () => e.Value; Func<string> c = () => t.LocalizedValue; Func<string> k = () => t.Key; Action<string> d = v => e.Value = v; GC.KeepAlive(new object[] { a, b, c, k, d }); }  // 빌드 시 시그니처 점검
+        static void CompileTimeTargetCheck(StringTableEntry e, TableEntry t)
+        { Func<IFormatProvider, IList<object>, PseudoLocale, string> a = e.GetLocalizedString; Func<string> b = () => e.Value; Func<string> c = () => t.LocalizedValue; Func<string> k = () => t.Key; Action<string> d = v => e.Value = v; GC.KeepAlive(new object[] { a, b, c, k, d }); }  // 빌드 시 시그니처 점검
     }
 
     // 의존성 없는 최소 파서 — 전부 [원문,번역] 쌍으로 든 JSON. 구버전(문자열값) 형식도 읽는다.
